@@ -39,7 +39,7 @@ namespace LorneMex
         {
             while (source.Substring(source.Length - endstring.Length, endstring.Length) == endstring)
             {
-                source = source.TrimEnd(endstring.ToCharArray());
+                source = source.Substring(0, source.Length - endstring.Length);
                 if (source.Length < endstring.Length) break;
             }
             return source;

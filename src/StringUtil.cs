@@ -153,7 +153,7 @@ namespace LorneMex
             {
                 if (match.Success)
                 {
-                    result = result.Insert(match.Index, InsertString);
+                    result = result.Insert(match.Index + result.Length - src.Length, InsertString);
                 }
             }
             return result;
@@ -166,7 +166,7 @@ namespace LorneMex
             {
                 if (match.Success)
                 {
-                    result = result.Insert(match.Index + match.Groups[0].Value.Length, AppendString);
+                    result = result.Insert(match.Index + match.Groups[0].Value.Length + result.Length - src.Length, AppendString);
                 }
             }
             return result;
@@ -213,7 +213,7 @@ namespace LorneMex
                     {
                         rightIndex = i;
                     }
-                    if (rightIndex > leftIndex)
+                    if (rightIndex > leftIndex && chrAry[leftIndex] == '(')
                     {
                         if (rightIndex + 1 >= src.Length)
                         {
@@ -372,10 +372,9 @@ namespace LorneMex
             return CheckOnlyLetter(input);
         }
         /// <summary>
-        /// Each UTF-16 code unit is read as little-endian bytes. A high byte of 255 means the unit
-        /// is in U+FF00–U+FFFF. That unit gets 32 added to its low byte and its high byte cleared.
-        /// Example: U+FF21 gives 0x21 + 32 = 0x41, which is 'A'. Low bytes of 0xE0 and above wrap
-        /// under byte arithmetic, e.g. 0xE0 + 32 = 0x00. U+3000 is outside that range and is kept.
+        /// Each UTF-16 code unit is read as little-endian bytes. A unit in the full-width forms
+        /// U+FF01–U+FF5E gets 32 added to its low byte and its high byte cleared. Example: U+FF21
+        /// gives 0x21 + 32 = 0x41, which is 'A'. Every other unit, U+3000 included, is kept.
         /// </summary>
         public static string CharToHalf(string input)
         {
@@ -383,7 +382,7 @@ namespace LorneMex
             for (int i = 0; i < chrAry.Length; i++)
             {
                 byte[] byLst = Encoding.Unicode.GetBytes(chrAry, i, 1);
-                if (byLst.Length == 2 && byLst[1] == 255)
+                if (byLst.Length == 2 && byLst[1] == 255 && byLst[0] >= 0x01 && byLst[0] <= 0x5E)
                 {
                     byLst[0] = (byte)(byLst[0] + 32);
                     byLst[1] = 0;
@@ -480,7 +479,7 @@ namespace LorneMex
         /// <summary>
         /// A single-element list holding src is returned when src is empty or not longer than
         /// perLen, or when perLen &lt;= 0. Otherwise the overlapping windows are returned, skipping
-        /// any with symbols or spaces. For example, "abcd" with perLen 2 gives "ab" and "bc".
+        /// any with symbols or spaces. For example, "abcd" with perLen 2 gives "ab", "bc" and "cd".
         /// </summary>
         public static List<string> SplitString(string src, int perLen)
         {
@@ -492,7 +491,7 @@ namespace LorneMex
             }
             for (int i = 0; i < src.Length; i++)
             {
-                if (i + perLen >= src.Length)
+                if (i + perLen > src.Length)
                 {
                     break;
                 }
@@ -557,8 +556,8 @@ namespace LorneMex
         }
         /// <summary>
         /// The loop repeats while a chr1 comes before the first chr2. With containThe2Chars,
-        /// "a[b]c" and "X" give "aXc". Without it, the result is "aX[]c", and the loop ends once
-        /// the two delimiters are adjacent.
+        /// "a[b]c" and "X" give "aXc". Without it, the delimiters stay and the text between each
+        /// pair is replaced, giving "a[X]c".
         /// </summary>
         public static string ReplaceStringBetween2Chars(string src, char chr1, char chr2, bool containThe2Chars, string replacement)
         {
@@ -573,10 +572,11 @@ namespace LorneMex
             }
             else
             {
-                while (text.IndexOf(chr1) > -1 && text.IndexOf(chr1) < text.IndexOf(chr2) - 1)
+                int start = text.IndexOf(chr1);
+                while (start > -1 && text.IndexOf(chr2, start + 1) > -1)
                 {
-                    text = text.Insert(text.IndexOf(chr1), replacement);
-                    text = text.Remove(text.IndexOf(chr1) + 1, text.IndexOf(chr2) - text.IndexOf(chr1) - 1);
+                    text = text.Remove(start + 1, text.IndexOf(chr2, start + 1) - start - 1).Insert(start + 1, replacement);
+                    start = text.IndexOf(chr1, start + replacement.Length + 2);
                 }
             }
             return text;
@@ -775,7 +775,7 @@ namespace LorneMex
                             }
                             if (list.Count < dataTable.Columns.Count)
                             {
-                                for (int j = list.Count + 1; j < dataTable.Columns.Count; j++)
+                                for (int j = list.Count; j < dataTable.Columns.Count; j++)
                                 {
                                     list.Add("");
                                 }
@@ -981,15 +981,14 @@ namespace LorneMex
             return "";
         }
         /// <summary>
-        /// Entities are decoded in this fixed order, and "&amp;amp;" is decoded before "&amp;lt;"
-        /// and "&amp;gt;". So "&amp;amp;lt;" becomes "&amp;lt;" and then "&lt;". Numeric entities
-        /// are left as they are.
+        /// Entities are decoded in this fixed order, and "&amp;amp;" is decoded last. So
+        /// "&amp;amp;lt;" becomes the text "&amp;lt;". Numeric entities are left as they are.
         /// </summary>
         public static string ReplaceSpecialCharInHtml(string src)
         {
             src = src.Replace("&nbsp;", " ").Replace("&middot;", "·").Replace("&Delta;", "Δ").Replace("&reg;", "®");
             src = src.Replace("&ldquo;", "“").Replace("&rdquo;", "”").Replace("&quot;", "\"").Replace("&mdash;", "—");
-            src = src.Replace("&hellip;", "…").Replace("&bull;", "?").Replace("&amp;", "&").Replace("&lsquo;", "‘");
+            src = src.Replace("&hellip;", "…").Replace("&bull;", "?").Replace("&lsquo;", "‘");
             src = src.Replace("&rsquo;", "’").Replace("&times;", "×").Replace("&deg;", "°").Replace("&lt;", "<");
             src = src.Replace("&gt;", ">").Replace("&alpha;", "α").Replace("&beta;", "β").Replace("&ne;", "≠");
             src = src.Replace("&plusmn;", "±").Replace("&rarr;", "→").Replace("&eacute;", "é").Replace("&ndash;", "–");
@@ -999,7 +998,7 @@ namespace LorneMex
             src = src.Replace("&Omega;", "Ω").Replace("&radic;", "√").Replace("&divide;", "÷").Replace("&shy;", "-");
             src = src.Replace("&reg;", "?").Replace("&lambda;", "λ").Replace("&sup2;", "2").Replace("&egrave;", "è");
             src = src.Replace("&sum;", "∑").Replace("&darr;", "↓").Replace("&uarr;", "↑").Replace("&diams;", "♦");
-            src = src.Replace("&hearts;", "♥").Replace("&loz;", "◊").Replace("&le;", "≤").Replace("&int;", "∫");
+            src = src.Replace("&hearts;", "♥").Replace("&loz;", "◊").Replace("&le;", "≤").Replace("&int;", "∫").Replace("&amp;", "&");
             return src;
         }
     }

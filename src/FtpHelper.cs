@@ -188,7 +188,7 @@ namespace LorneMex
         {
             if (!Directory.Exists(saveFilePath))
                 Directory.CreateDirectory(saveFilePath);
-            using (FileStream outputStream = new FileStream(saveFilePath + "\\" + localFileName, FileMode.Create)) //本地文件
+            using (FileStream outputStream = new FileStream(Path.Combine(saveFilePath, localFileName), FileMode.Create)) //本地文件
             {
                 response = Open(new Uri(ftpURI + ftpdownloadFileName), WebRequestMethods.Ftp.DownloadFile);
                 using (Stream ftpStream = response.GetResponseStream())

@@ -78,7 +78,7 @@ namespace LorneMex
                     req.ContentType = "application/json;charset=utf-8";
                     req.ContentLength = reqStream.Length;
                     if (keepalive)
-                        req.Connection = "Keep-Alive";
+                        req.KeepAlive = true;
                     Stream stream = req.GetRequestStream();
                     stream.Write(reqStream, 0, reqStream.Length);
                     stream.Close();

@@ -1,17 +1,14 @@
-using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
 namespace LorneMex.Tests
 {
-    public class FtpHelperTest : IDisposable
+    public class FtpHelperTest : TempFolderTest
     {
-        private readonly string mDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly string mServerDir;
         private readonly Process mServer;
         private readonly int mPort;
@@ -20,10 +17,7 @@ namespace LorneMex.Tests
         {
             mServerDir = Path.Combine(mDir, "server");
             Directory.CreateDirectory(mServerDir);
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            mPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            mPort = TestHttpServer.FreePort();
             mServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {mPort} -w -d {mServerDir} -u tester -P secret")
             {
                 RedirectStandardError = true,
@@ -45,11 +39,11 @@ namespace LorneMex.Tests
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             mServer.Kill();
             mServer.WaitForExit();
-            Directory.Delete(mDir, true);
+            base.Dispose();
         }
 
         [Fact]

@@ -11,21 +11,15 @@ namespace LorneMex.Tests
     /// <summary>
     /// HandlerException and SetToken are static, so every HttpHelperForApi test stays in this class.
     /// </summary>
-    public class HttpHelperForApiTest : IDisposable
+    public class HttpHelperForApiTest : TempFolderTest
     {
         private readonly TestHttpServer mServer = new TestHttpServer();
         private readonly HttpHelperForApi mApi = new HttpHelperForApi();
-        private readonly string mDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-        public HttpHelperForApiTest()
-        {
-            Directory.CreateDirectory(mDir);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             mServer.Dispose();
-            Directory.Delete(mDir, true);
+            base.Dispose();
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -8,20 +7,8 @@ using Xunit;
 
 namespace LorneMex.Tests
 {
-    public class ZipHelperTest : IDisposable
+    public class ZipHelperTest : TempFolderTest
     {
-        private readonly string mDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-
-        public ZipHelperTest()
-        {
-            Directory.CreateDirectory(mDir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(mDir, true);
-        }
-
         [Fact]
         public void ZipsWithPasswordAndUnzipsBack()
         {

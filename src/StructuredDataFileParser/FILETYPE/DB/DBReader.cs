@@ -121,13 +121,14 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
 
         public string GetFirstTableName()
         {
-            // Every iteration overwrites tablename, so the last name in alphabetical order is
-            // returned. On a file with no tables the result is an empty string.
+            // The first name in alphabetical order is returned. On a file with no tables the result
+            // is an empty string.
             DataTable tbs = GetSqliteDataTable("select name from sqlite_master where type='table' order by name;");
             string tablename = string.Empty;
             foreach (DataRow row in tbs.Rows)
             {
                 tablename = row["name"].ToString();
+                break;
             }
             return tablename;
         }

@@ -174,7 +174,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
         private bool CreateTable(string mdbFile, string tableName, DataTable table)
         {
             DBReader mdb = new DBReader(mdbFile);
-            // Only the alphabetically last table name is compared. If the file holds another table
+            // Only the alphabetically first table name is compared. If the file holds another table
             // with this name, create table fails and WriteFile returns "".
             if (mdb.GetFirstTableName() == tableName)
             {

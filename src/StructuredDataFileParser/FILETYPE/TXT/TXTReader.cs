@@ -564,27 +564,20 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
             List<string> vals = new List<string>();
             using (StreamReader sr = new StreamReader(mFileName, EncodingType.GetType(mFileName)))
             {
-                StringBuilder sb = new StringBuilder("");
+                string line = sr.ReadLine();
                 int rowidx = 0;
-                while (sr.Peek() >= 0)
+                while (line != null)
                 {
-                    char c = (char)sr.Read();
-                    sb.Append(c.ToString());
-                    if (sb.ToString().EndsWith("\r\n"))
+                    vals = GetLineValues(line, fieldName.Count);
+                    if (vals.Count >= fieldName.Count)
                     {
-                        string line = sb.ToString();
-                        line = line.Substring(0, line.Length - 2);
-                        vals = GetLineValues(line, fieldName.Count);
-                        if (vals.Count >= fieldName.Count)
+                        if (rowidx >= DataStartRowIndex)
                         {
-                            if (rowidx >= DataStartRowIndex)
-                            {
-                                cnt++;
-                            }
-                            rowidx++;
+                            cnt++;
                         }
-                        sb = new StringBuilder("");
+                        rowidx++;
                     }
+                    line = sr.ReadLine();
                 }
                 GC.Collect();
             }

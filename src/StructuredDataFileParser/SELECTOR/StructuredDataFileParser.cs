@@ -356,7 +356,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS_OLD
                     DataRow row = dtnew.NewRow();
                     foreach (DataColumn col in dt.Columns)
                     {
-                        row[col] = dt.Rows[i][col];
+                        row[col.ColumnName] = dt.Rows[i][col];
                     }
                     dtnew.Rows.Add(row);
                 }

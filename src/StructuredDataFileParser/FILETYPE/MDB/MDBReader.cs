@@ -147,16 +147,17 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.MDB
             {
                 conn.Open();
                 var sheets = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });             
-                // The loop does not stop early, so ret ends up as the last table in the schema
-                // rowset. The continue on "~" or "MSys" names does not skip them, because ret has
-                // already been set.
+                // The first table in the schema rowset whose name starts with neither "~" nor
+                // "MSys" is returned, or "" when there is none.
                 foreach (DataRow r in sheets.Rows)
                 {
                     ret = r["TABLE_NAME"].ToString();
                     if (ret.StartsWith("~") || ret.StartsWith("MSys"))
                     {
+                        ret = "";
                         continue;
                     }
+                    break;
                 }
                 conn.Close();
             }

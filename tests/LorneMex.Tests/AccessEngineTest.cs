@@ -49,9 +49,7 @@ namespace LorneMex.Tests
                 Assert.Equal(new List<string> { "apple", "pear", "plum" }, DataFiles.Column(reader.GetData(0), 0));
                 Assert.Equal(new List<string> { "5", "7" }, DataFiles.Column(reader.GetData(0, 1, 2), 1));
                 Assert.Equal(3, reader.GetTableRowCount(0));
-                List<int> batches = new List<int>();
-                reader.ReadData(0, (rows, isOver) => batches.Add(isOver ? rows.Rows.Count : -1));
-                Assert.Equal(new List<int> { 3 }, batches);
+                Assert.Equal(new List<int> { 3 }, DataFiles.Batches(reader));
             }
         }
 
@@ -131,9 +129,7 @@ namespace LorneMex.Tests
             Assert.Equal(new List<string> { "Stock list", "name", "apple", "pear" }, DataFiles.Column(reader.GetData(0), 0));
             Assert.Equal(new List<string> { "3", "5.5" }, DataFiles.Column(reader.GetData(0, 2, 3), 1));
             Assert.Equal(4, reader.GetTableRowCount(0));
-            List<int> batches = new List<int>();
-            reader.ReadData(0, (rows, isOver) => batches.Add(isOver ? rows.Rows.Count : -1));
-            Assert.Equal(new List<int> { 4 }, batches);
+            Assert.Equal(new List<int> { 4 }, DataFiles.Batches(reader));
         }
     }
 }

@@ -38,13 +38,7 @@ namespace LorneMex.Tests
             Assert.Equal("2", table.Rows[1]["unit_price"]);
             Assert.Equal(new List<string> { "name", "apple" }, DataFiles.Column(reader.GetData(0, 1, 2), 0));
             Assert.Equal(2, reader.GetTableRowCount(0));
-            List<bool> overs = new List<bool>();
-            reader.ReadData(0, (rows, isOver) =>
-            {
-                Assert.Equal(2, rows.Rows.Count);
-                overs.Add(isOver);
-            });
-            Assert.Equal(new List<bool> { true }, overs);
+            Assert.Equal(new List<int> { 2 }, DataFiles.Batches(reader));
 
             reader.CheckFieldValid = fields => false;
             Assert.Equal(new List<string> { "Column0", "Column1", "Column2", "Column3" }, reader.GetFieldList(0));

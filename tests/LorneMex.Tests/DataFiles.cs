@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using LorneMex.StructuredDataFileParser.CORE;
 
 namespace LorneMex.Tests
 {
@@ -23,6 +24,16 @@ namespace LorneMex.Tests
         public static List<string> Names(DataTable table)
         {
             return table.Columns.Cast<DataColumn>().Select(column => column.ColumnName).ToList();
+        }
+
+        /// <summary>
+        /// The row count of each batch that ReadData hands over, -1 for a batch not marked last.
+        /// </summary>
+        public static List<int> Batches(IFileReader reader)
+        {
+            List<int> batches = new List<int>();
+            reader.ReadData(0, (rows, isOver) => batches.Add(isOver ? rows.Rows.Count : -1));
+            return batches;
         }
 
         public static List<string> Column(DataTable table, int index)

@@ -39,9 +39,7 @@ namespace LorneMex.Tests
             Assert.Equal("shop 1", read.Rows[5]["source"]);
             Assert.Equal(new List<string> { "2", "3" }, DataFiles.Column(reader.GetData(0, 1, 3), 0));
             Assert.Equal(6, reader.GetTableRowCount(0));
-            List<int> batches = new List<int>();
-            reader.ReadData(0, (rows, isOver) => batches.Add(isOver ? rows.Rows.Count : -1));
-            Assert.Equal(new List<int> { 6 }, batches);
+            Assert.Equal(new List<int> { 6 }, DataFiles.Batches(reader));
 
             new DBWriter().WriteFile("a_more", "shop", DataFiles.Fruit(), mDir);
             Assert.Equal("a_more", reader.GetFirstTableName());

@@ -24,9 +24,7 @@ namespace LorneMex.Tests
             Assert.Equal(new List<string> { "apple", "pear", "plum" }, DataFiles.Column(table, 0));
             Assert.Equal(new List<string> { "pear", "plum" }, DataFiles.Column(reader.GetData(0, 2, 3), 0));
             Assert.Equal(3, reader.GetTableRowCount(0));
-            List<int> batches = new List<int>();
-            reader.ReadData(0, (rows, isOver) => batches.Add(isOver ? rows.Rows.Count : -1));
-            Assert.Equal(new List<int> { 3 }, batches);
+            Assert.Equal(new List<int> { 3 }, DataFiles.Batches(reader));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -54,8 +55,12 @@ namespace LorneMex.Tests
         }
 
         [Fact]
-        public void DownloadsFilesInsideTheFolder()
+        public void DownloadsImagesAndFilesInsideTheFolder()
         {
+            Assert.Equal(new Size(3, 2), mApi.DownloadImage(mServer.Url + "image.png").Size);
+            Assert.True(mApi.DownloadImage(mServer.Url + "image.png", Path.Combine(mDir, "saved.png")));
+            Assert.Null(mApi.DownloadImage(mServer.Url + "missing"));
+
             Assert.Equal(mDir, mApi.HttpDownloadFile(mServer.Url + "file?name=saved.txt", mDir, null, false));
             Assert.Equal("file body", File.ReadAllText(Path.Combine(mDir, "saved.txt")));
 

@@ -56,7 +56,6 @@ namespace System.Data.OleDb
 
         public void Dispose()
         {
-            Close();
             if (Connection != null)
             {
                 Connection.Dispose();
@@ -80,7 +79,7 @@ namespace System.Data.OleDb
             SQLiteCommand cmd = new SQLiteCommand(Connection);
             if (schema == OleDbSchemaGuid.Tables)
             {
-                cmd.CommandText = "select name as TABLE_NAME, 'TABLE' as TABLE_TYPE from sqlite_master where type = 'table' and name not like 'sqlite_%' order by name";
+                cmd.CommandText = "select name as TABLE_NAME, 'TABLE' as TABLE_TYPE from sqlite_master where type = 'table' and name not like 'sqlite\\_%' escape '\\' order by name";
             }
             else
             {
@@ -117,14 +116,18 @@ namespace System.Data.OleDb
                     {
                         create.ExecuteNonQuery();
                     }
-                    while (reader.Read())
+                    using (SQLiteCommand insert = new SQLiteCommand("insert into " + table + " values(" + string.Join(",", marks) + ")", Connection))
                     {
-                        using (SQLiteCommand insert = new SQLiteCommand("insert into " + table + " values(" + string.Join(",", marks) + ")", Connection))
+                        for (int i = 0; i < count; i++)
+                        {
+                            insert.Parameters.Add(new SQLiteParameter());
+                        }
+                        while (reader.Read())
                         {
                             for (int i = 0; i < count; i++)
                             {
                                 object value = i < reader.FieldCount ? reader.GetValue(i) : null;
-                                insert.Parameters.Add(new SQLiteParameter { Value = value == null ? DBNull.Value : (object)Convert.ToString(value, CultureInfo.InvariantCulture) });
+                                insert.Parameters[i].Value = value == null ? DBNull.Value : (object)Convert.ToString(value, CultureInfo.InvariantCulture);
                             }
                             insert.ExecuteNonQuery();
                         }

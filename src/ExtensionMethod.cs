@@ -37,7 +37,7 @@ namespace LorneMex
         }
         public static string TrimEnd(this string source, string endstring)
         {
-            while (source.Substring(source.Length - endstring.Length, endstring.Length) == endstring)
+            while (source.Length >= endstring.Length && source.Substring(source.Length - endstring.Length, endstring.Length) == endstring)
             {
                 source = source.Substring(0, source.Length - endstring.Length);
                 if (source.Length < endstring.Length) break;
@@ -88,7 +88,7 @@ namespace LorneMex
         }
         public static int ToInt32(this object source, int def)
         {
-            if (source == null) return 0;
+            if (source == null) return def;
             try
             {
                 return Convert.ToInt32(source);
@@ -104,7 +104,7 @@ namespace LorneMex
         }
         public static bool ToBoolean(this object source, bool def)
         {
-            if (source == null) return false;
+            if (source == null) return def;
             try
             {
                 return Convert.ToBoolean(source);

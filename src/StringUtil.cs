@@ -321,7 +321,7 @@ namespace LorneMex
                     }
                 }
             }
-            return result;
+            return "";
         }
         /// <summary>
         /// Gives the length of the longest digit run, or 0 if there is none. For example,
@@ -452,7 +452,7 @@ namespace LorneMex
         public static string FormatParagraph(string content)
         {
             content = content.Replace("\r\n", "\n").Replace("\n", "\r\n").Replace("\t", "");
-            foreach (Match item in Regex.Matches(content, "\r\n[ |\u3000]+"))
+            foreach (Match item in Regex.Matches(content, "\r\n[ \u3000]+"))
             {
                 if (item.Success)
                 {

@@ -52,7 +52,7 @@ namespace LorneMex
                         if (File.Exists(FileName))
                         {
                             FileInfo fi = new FileInfo(FileName);
-                            FileStream fs = File.OpenRead(fi.FullName);
+                            using FileStream fs = File.OpenRead(fi.FullName);
                             ZipEntry entry = new ZipEntry(fi.Name);
                             zipoutputstream.PutNextEntry(entry);
                             // A 10 MB buffer is allocated for each file.
@@ -122,7 +122,7 @@ namespace LorneMex
         public static List<String> UnZipFiles(string zipedFileName, string unZipDirectory, string password)
         {
             List<String> unZippedFiles = new List<string>();
-            using (ZipInputStream zipInputStream = new ZipInputStream(File.Open(zipedFileName, FileMode.OpenOrCreate)))
+            using (ZipInputStream zipInputStream = new ZipInputStream(File.Open(zipedFileName, FileMode.Open)))
             {
                 if (!string.IsNullOrEmpty(password))
                 {
@@ -152,7 +152,7 @@ namespace LorneMex
                     // created.
                     if (!string.IsNullOrEmpty(fileName))
                     {
-                        FileStream fileStream = File.Create(Path.Combine(tmp, fileName));
+                        using FileStream fileStream = File.Create(Path.Combine(tmp, fileName));
                         int bufferSize = 2048;
                         byte[] data = new byte[bufferSize];
                         while (true)

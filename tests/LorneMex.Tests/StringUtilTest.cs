@@ -56,6 +56,7 @@ namespace LorneMex.Tests
             Assert.False(StringUtil.ExistsDifferentChar("aab", "ab"));
             Assert.True(StringUtil.ExistsDifferentChar("ab", "abc"));
             Assert.Equal("abc", StringUtil.CatchLongestTheSameString("xabcy", "zzabcq"));
+            Assert.Equal("", StringUtil.CatchLongestTheSameString("ab", "xyz"));
             Assert.Equal("cd", StringUtil.GetTheLongestJointString("abcd", "cdef"));
             Assert.True(StringUtil.CheckContainTheSameString(new[] { "", "a", "b", "", "a" }, out same));
             Assert.Equal("a", same);

@@ -68,6 +68,8 @@ namespace LorneMex.Tests
 
             Assert.Equal("gzipped", File.ReadAllText(Path.Combine(mDir, "data.txt")));
             Assert.Throws<FileNotFoundException>(() => ZipHelper.UnZipFile2DestinationFile(Path.Combine(mDir, "none.gz"), Path.Combine(mDir, "none.txt")));
+            Assert.Throws<FileNotFoundException>(() => ZipHelper.UnZipSingleFile(Path.Combine(mDir, "none.zip"), mDir, "none.txt"));
+            Assert.False(File.Exists(Path.Combine(mDir, "none.zip")));
         }
     }
 }

@@ -130,6 +130,7 @@ namespace LorneMex.Tests
             Assert.Equal(new List<string> { "3", "5.5" }, DataFiles.Column(reader.GetData(0, 2, 3), 1));
             Assert.Equal(4, reader.GetTableRowCount(0));
             Assert.Equal(new List<int> { 4 }, DataFiles.Batches(reader));
+            Assert.ThrowsAny<Exception>(() => new XLS_OLDReader(Path.Combine(mDir, "none.xls")).GetTableRowCount(0));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using LorneMex.StructuredDataFileParser.FILETYPE.DB;
 using Xunit;
@@ -26,7 +27,18 @@ namespace LorneMex.Tests
 
             Assert.Equal("shop.db", writer.WriteFile("b_items", "shop", table, mDir));
             Assert.Contains("3/3", progress);
-            writer.WriteFile("b_items", "shop", table, mDir);
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            CultureInfo culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = culture;
+            try
+            {
+                writer.WriteFile("b_items", "shop", table, mDir);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
 
             DBReader reader = new DBReader(Path.Combine(mDir, "shop.db"));
             Assert.Equal(new List<string> { "id", "price", "name", "source" }, reader.GetFieldList(0));
@@ -35,6 +47,7 @@ namespace LorneMex.Tests
             Assert.Equal(1L, read.Rows[0]["id"]);
             Assert.Equal(1.5, read.Rows[0]["price"]);
             Assert.Equal(DBNull.Value, read.Rows[1]["price"]);
+            Assert.Equal(2.25, read.Rows[5]["price"]);
             Assert.Equal("O'Brien", read.Rows[0]["name"]);
             Assert.Equal("shop 1", read.Rows[5]["source"]);
             Assert.Equal(new List<string> { "2", "3" }, DataFiles.Column(reader.GetData(0, 1, 3), 0));
@@ -43,6 +56,7 @@ namespace LorneMex.Tests
 
             new DBWriter().WriteFile("a_more", "shop", DataFiles.Fruit(), mDir);
             Assert.Equal("a_more", reader.GetFirstTableName());
+            Assert.Equal("shop.db", writer.WriteFile("b_items", "shop", table, mDir));
         }
     }
 }

@@ -28,12 +28,17 @@ namespace LorneMex.Tests
         }
 
         [Fact]
-        public void WritesAndReadsXls()
+        public void WritesAndReadsXlsWithAPlusField()
         {
-            string file = new XLSWriter().WriteFile("fruit", "fruit", DataFiles.Fruit(), mDir);
+            XLSWriter writer = new XLSWriter();
+            writer.SetPlusField("source", "shop 1");
+            DataTable table = DataFiles.Fruit();
+            writer.WriteFile("fruit", "fruit", table, mDir);
+            string file = writer.WriteFile("fruit", "fruit", table, mDir);
 
             Assert.Equal(Path.Combine(mDir, "fruit.xls"), file);
-            ReadsTheWrittenSheet(new XLSReader(file), new List<string> { "name", "qty" });
+            Assert.Equal(2, table.Columns.Count);
+            ReadsTheWrittenSheet(new XLSReader(file), new List<string> { "name", "qty", "source" });
         }
 
         [Fact]
@@ -41,7 +46,9 @@ namespace LorneMex.Tests
         {
             XLSXWriter writer = new XLSXWriter();
             writer.SetPlusField("source", "shop 1");
-            string file = writer.WriteFile("fruit", "fruit", DataFiles.Fruit(), mDir);
+            DataTable table = DataFiles.Fruit();
+            writer.WriteFile("fruit", "first", table, mDir);
+            string file = writer.WriteFile("fruit", "fruit", table, mDir);
 
             ReadsTheWrittenSheet(new XLSXReader(file), new List<string> { "name", "qty", "source" });
             Assert.Equal(new List<string> { "shop 1", "shop 1", "shop 1" }, DataFiles.Column(new XLSXReader(file).GetData(0), 2));
@@ -53,11 +60,12 @@ namespace LorneMex.Tests
             foreach (IWorkbook book in new IWorkbook[] { new HSSFWorkbook(), new XSSFWorkbook() })
             {
                 ISheet sheet = book.CreateSheet("report");
-                sheet.CreateRow(0).CreateCell(0).SetCellValue("Yearly report");
-                sheet.CreateRow(1).CreateCell(0).SetCellValue("name");
-                sheet.GetRow(1).CreateCell(1).SetCellValue("amount");
-                sheet.CreateRow(2).CreateCell(0).SetCellValue("big");
-                sheet.GetRow(2).CreateCell(1).SetCellValue(1.5E+20);
+                sheet.CreateRow(7);
+                sheet.CreateRow(8).CreateCell(0).SetCellValue("Yearly report");
+                sheet.CreateRow(9).CreateCell(0).SetCellValue("name");
+                sheet.GetRow(9).CreateCell(1).SetCellValue("amount");
+                sheet.CreateRow(10).CreateCell(0).SetCellValue("big");
+                sheet.GetRow(10).CreateCell(1).SetCellValue(1.5E+20);
                 string file = Path.Combine(mDir, book is HSSFWorkbook ? "report.xls" : "report.xlsx");
                 using (FileStream stream = File.Create(file))
                 {
@@ -70,6 +78,10 @@ namespace LorneMex.Tests
                 DataTable table = reader.GetData(0);
                 Assert.Single(table.Rows);
                 Assert.Equal("150000000000000000000", table.Rows[0]["amount"]);
+
+                reader.CheckFieldValid = null;
+                Assert.Equal("Yearlyreport", reader.GetFieldList(0)[0]);
+                Assert.Equal(2, reader.GetData(0).Rows.Count);
             }
         }
 

@@ -18,7 +18,7 @@ namespace LorneMex.Tests
         [Fact]
         public void DetectsCommaTabAndQuoteDelimiters()
         {
-            foreach (string text in new[] { "a,b\n1,2\n", "a\tb\n1\t2\n", "\"a\" \"b\"\n\"1\" \"2\"\n" })
+            foreach (string text in new[] { "a,b\n1,2\n", "a\tb\n1\t2\n", "\"a\" \"b\"\n\"1\" \"2\"\n", "\"a\",b\n\"1\",2\n" })
             {
                 TXTReader reader = Write("d.txt", text, Encoding.UTF8);
                 Assert.Equal(new List<string> { "a", "b" }, reader.GetFieldList(0));
@@ -35,6 +35,11 @@ namespace LorneMex.Tests
 
             Assert.Equal(new List<string> { "twolines", "ok" }, DataFiles.Column(reader.GetData(0), 1));
             Assert.Contains(messages, message => message.EndsWith("1,twolines,3"));
+
+            reader = Write("short.txt", "id,text,n\nstray\n1,ok,2\n2,two\nlines,3\n", Encoding.UTF8);
+            Assert.Equal(new List<string> { "1", "2" }, DataFiles.Column(reader.GetData(0), 0));
+            reader = Write("quoted.txt", "\"id\" \"text\"\n\"1\" \"two\nlines\"\n", Encoding.UTF8);
+            Assert.Equal(new List<string> { "twolines" }, DataFiles.Column(reader.GetData(0), 1));
         }
 
         [Fact]
@@ -58,6 +63,9 @@ namespace LorneMex.Tests
                 Assert.Equal(new List<string> { "名称", "b" }, reader.GetFieldList(0));
                 Assert.Equal("苹果", reader.GetData(0).Rows[0][0]);
             }
+            TXTReader latin = Write("latin.txt", "name\ncafé", Encoding.Latin1);
+            Assert.Equal(Encoding.Default.CodePage, EncodingType.GetType(Path.Combine(mDir, "latin.txt")).CodePage);
+            Assert.Single(latin.GetData(0).Rows);
         }
     }
 }

@@ -316,7 +316,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS_OLD
             }
             catch
             {
-                return dt;
+                throw;
             }
             finally
             {

@@ -2,6 +2,7 @@ using LorneMex.StructuredDataFileParser.CORE;
 using System;
 using System.Data;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -56,12 +57,12 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
 
             sqltxt = sqltxt.TrimEnd(',') + ") Values(";
 
-            SQLiteConnection conn = new SQLiteConnection(ConnectString(mdbFile));
+            using SQLiteConnection conn = new SQLiteConnection(ConnectString(mdbFile));
             conn.Open();
 
             SQLiteTransaction transaction = conn.BeginTransaction();
 
-            SQLiteCommand cmd = conn.CreateCommand();
+            using SQLiteCommand cmd = conn.CreateCommand();
             cmd.Transaction = transaction;
             StringBuilder strb = new StringBuilder("");
             int cnt = 0;
@@ -73,12 +74,11 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
                 strb.Append(sqltxt);
                 foreach (DataColumn col in table.Columns)
                 {
-                    // Numeric values are written unquoted and null becomes the SQL literal NULL.
-                    // Their ToString output uses the current culture, so a comma decimal separator
-                    // would break the statement.
+                    // Numeric values are written unquoted in the invariant culture, and null
+                    // becomes the SQL literal NULL.
                     if (col.DataType == typeof(Int16) || col.DataType == typeof(Int32) || col.DataType == typeof(Int64) || col.DataType == typeof(decimal) || col.DataType == typeof(double) || col.DataType == typeof(float))
                     {
-                        bufferStr = (row[col] == System.DBNull.Value) ? "NULL" : row[col].ToString();
+                        bufferStr = (row[col] == System.DBNull.Value) ? "NULL" : Convert.ToString(row[col], CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -174,13 +174,12 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
         private bool CreateTable(string mdbFile, string tableName, DataTable table)
         {
             DBReader mdb = new DBReader(mdbFile);
-            // Only the alphabetically first table name is compared. If the file holds another table
-            // with this name, create table fails and WriteFile returns "".
+            // A table of this name that already exists is kept, and the rows are appended to it.
             if (mdb.GetFirstTableName() == tableName)
             {
                 return true;
             }
-            string sqltxt = "create table " + QuoteName(tableName) + "(";
+            string sqltxt = "create table if not exists " + QuoteName(tableName) + "(";
             foreach (DataColumn col in table.Columns)
             {
                 // Int16/32/64 map to INTEGER, decimal/double/float map to REAL, and everything
@@ -208,9 +207,9 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
             sqltxt = sqltxt.TrimEnd(',') + ")";
             try
             {
-                SQLiteConnection conn = new SQLiteConnection(ConnectString(mdbFile));
+                using SQLiteConnection conn = new SQLiteConnection(ConnectString(mdbFile));
                 conn.Open();
-                SQLiteCommand cmd = new SQLiteCommand(sqltxt, conn);
+                using SQLiteCommand cmd = new SQLiteCommand(sqltxt, conn);
                 cmd.ExecuteNonQuery();
                 cmd.Dispose();
                 conn.Close();

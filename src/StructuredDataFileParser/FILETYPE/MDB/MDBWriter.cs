@@ -50,10 +50,10 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.MDB
             sql = sql.TrimEnd(',') + ") Values(";
             //生成sql语句
             #region "插入数据"
-            System.Data.OleDb.OleDbConnection conn = new System.Data.OleDb.OleDbConnection(ConnectString(filename));
+            using System.Data.OleDb.OleDbConnection conn = new System.Data.OleDb.OleDbConnection(ConnectString(filename));
             conn.Open();
             OleDbTransaction tra = conn.BeginTransaction();
-            OleDbCommand cmd = conn.CreateCommand();
+            using OleDbCommand cmd = conn.CreateCommand();
             StringBuilder sqlInsert = new StringBuilder("");
             int processed = 0;
             int total = table.Rows.Count;
@@ -180,8 +180,8 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.MDB
         private bool CreateTable(string mdbFile,string tableName, DataTable table)
         {
             MDBReader o = new MDBReader(mdbFile);
-            // If the existing table matches by name, it is reused without checking its columns. A
-            // different existing first table means a new table is created next to it.
+            // If a table of this name exists, it is reused without checking its columns. Otherwise
+            // a new table is created next to any others.
             if (o.GetFirstTableName() == tableName)
             { return true; }
             #region "创建表，表名字 ｜ 字段1 类型 | 字段2 类型 ....... "
@@ -215,10 +215,11 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.MDB
             //需要用到Microsoft.Jet.OLEDB.4.0数据库访问类System.Data.OleDb.OleDbConnection
             try
             {
-                System.Data.OleDb.OleDbConnection cn = new System.Data.OleDb.OleDbConnection(ConnectString(mdbFile));
+                using System.Data.OleDb.OleDbConnection cn = new System.Data.OleDb.OleDbConnection(ConnectString(mdbFile));
                 cn.Open();
-                System.Data.OleDb.OleDbCommand cmd = new System.Data.OleDb.OleDbCommand(sqlCreateTable, cn);
-                cmd.ExecuteNonQuery();
+                using System.Data.OleDb.OleDbCommand cmd = new System.Data.OleDb.OleDbCommand(sqlCreateTable, cn);
+                if (!cn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" }).Rows.Cast<DataRow>().Any(r => r["TABLE_NAME"].ToString() == tableName))
+                    cmd.ExecuteNonQuery();
                 cmd.Dispose();
                 cn.Close();
                 cn.Dispose();

@@ -240,8 +240,8 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
                     {
                         string line = sb.ToString();
                         line = line.Substring(0, line.Length - 2);
-                        // fieldCount is 0 on the first line, so GetLineValues returns the split
-                        // unchanged, and that line fixes the column count for the rest of the
+                        // fieldCount is 0 on the first line, so GetLineValues takes that line's own
+                        // field count, and that line fixes the column count for the rest of the
                         // file.
                         vals = GetLineValues(line, fieldCount);
                         if (fieldCount == 0)
@@ -464,7 +464,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
                 {
                     mColDelimiter = '\t'.ToString();
                 }
-                if (StatCharCount(line, mColDelimiter[0]) < StatCharCount(line, '"'))
+                if (StatCharCount(line, mColDelimiter[0]) < StatCharCount(line, '"') / 2)
                 {
                     mColDelimiter = "\"";
                 }
@@ -487,14 +487,14 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
             }
             if (colCnt == 0)
             {
-                return cols;
+                colCnt = cols.Count;
             }
             if (cols.Count < colCnt)
             {
                 // The pieces are joined with nothing between them, so a line break inside a field
-                // is lost. The joined text is split on the delimiter even in quote mode.
+                // is lost. In quote mode the joined text is read by quote pairs, as a line is.
                 mLine += line;
-                cols = mLine.Split(new string[] { mColDelimiter }, StringSplitOptions.None).ToList<string>();
+                cols = mColDelimiter != "\"" ? mLine.Split(new string[] { mColDelimiter }, StringSplitOptions.None).ToList<string>() : Regex.Matches(mLine, "\"([^\"]*)\"", RegexOptions.Singleline).Select(m => m.Groups[1].Value).ToList();
                 if (cols.Count >= colCnt)
                 {
                     if (ShowMessage != null)
@@ -515,6 +515,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
             }
             else
             {
+                mLine = "";
                 List<string> ret = new List<string>();
                 foreach (string v in cols)
                 {
@@ -597,7 +598,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
         /// <returns>文件的编码类型</returns>
         public static System.Text.Encoding GetType(string FILE_NAME)
         {
-            System.IO.FileStream fs = new System.IO.FileStream(FILE_NAME, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using System.IO.FileStream fs = new System.IO.FileStream(FILE_NAME, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             System.Text.Encoding r = GetType(fs);
             fs.Close();
             return r;
@@ -682,9 +683,8 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
             }
             if (charByteCounter > 1)
             {
-                // A file that ends inside a multi-byte sequence throws here instead of returning
-                // false.
-                throw new Exception("非预期的byte格式");
+                // A file that ends inside a multi-byte sequence is not UTF-8.
+                return false;
             }
             return true;
         }

@@ -83,18 +83,18 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                     fieldList.Add(row[dtTemp.Columns[i]].ToString());
                 }
 
-                // Without a validator the first row read is taken as the header, so data starts at
-                // row 1.
-                if (CheckFieldValid == null)
+                // Without a validator the first row that is not blank is taken as the header, and
+                // data starts on the row after it.
+                if (CheckFieldValid == null && fieldList.Exists(name => name != ""))
                 {
                     checkHeaderRow = true;
-                    DataStartRowIndex = 1;
+                    DataStartRowIndex = headerRowIndex + 1;
                     break;
                 }
 
                 // Example: if rows 0 and 1 are a title and row 2 passes the check, headerRowIndex
                 // is 2 and data starts at offset 3.
-                if (CheckFieldValid(fieldList) == true)
+                if (CheckFieldValid?.Invoke(fieldList) == true)
                 {
                     checkHeaderRow = true;
                     DataStartRowIndex = headerRowIndex + 1;
@@ -327,7 +327,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                 int cellCnt = 0;
                 // The column count is the widest row in the range, so a short first row does not
                 // cut off later cells.
-                for (int i = startRowIndex; i <= endRowIndex; i++)
+                for (int i = sheet.FirstRowNum + startRowIndex; i <= sheet.FirstRowNum + endRowIndex; i++)
                 {
                     IRow row = sheet.GetRow(i);
                     if (row != null)
@@ -355,8 +355,8 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                     HSSFRow row = sheet.GetRow(i) as HSSFRow;
                     if (row == null)
                     {
-                        // Missing rows become blank rows so row positions still match sheet rows
-                        // for header detection; rows that exist but are blank are dropped instead.
+                        // Missing rows become blank rows, as rows that exist but are blank do, so
+                        // row positions still match sheet rows for header detection.
                         InsertBlankRow(outputData);
                         continue;
                     }
@@ -394,6 +394,10 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                     if (isValidRow == true)
                     {
                         outputData.Rows.Add(dataRow);
+                    }
+                    else
+                    {
+                        InsertBlankRow(outputData);
                     }
                 }
             }

@@ -39,6 +39,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
             // 添加附加字段到DataTable
             if (mPlusFieldInfo != null)
             {
+                table = table.Copy();
                 foreach (string pulsField in mPlusFieldInfo.Keys)
                 {
                     table.Columns.Add(pulsField, typeof(string));

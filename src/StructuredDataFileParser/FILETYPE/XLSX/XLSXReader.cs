@@ -54,16 +54,16 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
                     fieldList.Add(row[dtTemp.Columns[i]].ToString());
                 }
 
-                // Without a validator the first row read is taken as the header and data starts at
-                // offset 1.
-                if (CheckFieldValid == null)
+                // Without a validator the first row that is not blank is taken as the header, and
+                // data starts on the row after it.
+                if (CheckFieldValid == null && fieldList.Exists(name => name != ""))
                 {
                     checkHeaderRow = true;
-                    DataStartRowIndex = 1;
+                    DataStartRowIndex = headerRowIndex + 1;
                     break;
                 }
 
-                if (CheckFieldValid(fieldList) == true)
+                if (CheckFieldValid?.Invoke(fieldList) == true)
                 {
                     checkHeaderRow = true;
                     DataStartRowIndex = headerRowIndex + 1;
@@ -297,7 +297,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
 
         /// <summary>
         /// Reads raw rows startRowIndex..endRowIndex inclusive as Column0..n, adding blank rows for
-        /// missing rows so positions line up during header detection.
+        /// missing or empty rows so positions line up during header detection.
         /// </summary>
         private DataTable ReadExcelToTableForXLSX(int tableIndex, int startRowIndex, int endRowIndex)
         {
@@ -310,7 +310,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
                 // 按最大列数建立DataTable列，解决DataTable列数不对问题
                 int cellCnt = 0;
                 // Sizes columns by the widest row in the range so no cell is dropped.
-                for (int i = startRowIndex; i <= endRowIndex; i++)
+                for (int i = sheet.FirstRowNum + startRowIndex; i <= sheet.FirstRowNum + endRowIndex; i++)
                 {
                     IRow row = sheet.GetRow(i);
                     if (row != null)
@@ -375,6 +375,10 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
                     if (isValidRow == true)
                     {
                         outputData.Rows.Add(dataRow);
+                    }
+                    else
+                    {
+                        InsertBlankRow(outputData);
                     }
                 }
             }

@@ -32,14 +32,13 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
         public string WriteFile(string tablename, string fileName, DataTable table, string dir)
         {
             FileInfo file = new FileInfo(System.IO.Path.Combine(dir, fileName + ".xlsx"));
-            ExcelPackage ep = new ExcelPackage(file);
+            using ExcelPackage ep = new ExcelPackage(file);
             ExcelWorksheet ws = ep.Workbook.Worksheets.Add(tablename);
 
-            // This changes the caller's table in place. The extra columns stay on it after the
-            // call, so calling WriteFile twice with the same table fails when it tries to add a
-            // column name that already exists.
+            // The extra columns are added to a copy, so the caller's table is left as it is.
             if (mPlusFieldInfo != null)
             {
+                table = table.Copy();
                 foreach (string key in mPlusFieldInfo.Keys)
                 {
                     table.Columns.Add(key, typeof(System.String));

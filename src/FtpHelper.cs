@@ -53,6 +53,7 @@ namespace LorneMex
         }
         private FtpWebResponse Open(Uri uri, string ftpMethod)
         {
+            response?.Close();
             request = WebRequest.Create(uri) as FtpWebRequest;
             request.Method = ftpMethod;
             request.UseBinary = true;
@@ -128,12 +129,12 @@ namespace LorneMex
                         if (isKeyword)
                         {
                             //08-13-15  12:12PM       <DIR>          aaa
-                            if (listType == 1 && (line.ToLower().StartsWith("d")))
+                            if (listType == 1 && (line.ToLower().StartsWith("d") || line.Contains(" <DIR> ")))
                             {
                                 lstFileAndDir.Add(fileName);
                             }
                             //12-31-18  02:07PM              2834670 2y.bmp
-                            if (listType == 2 && !(line.ToLower().StartsWith("d")))
+                            if (listType == 2 && !(line.ToLower().StartsWith("d") || line.Contains(" <DIR> ")))
                             {
                                 lstFileAndDir.Add(fileName);
                             }
@@ -156,7 +157,7 @@ namespace LorneMex
                     if (!lastCharIsSpace)
                     {
                         iSpaceCount++;
-                        if (iSpaceCount >= 8)
+                        if (iSpaceCount >= (char.IsDigit(src[0]) ? 3 : 8))
                         {
                             break;
                         }

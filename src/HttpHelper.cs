@@ -38,6 +38,7 @@ namespace LorneMex
                 httpwr.ContentLength = postData.Length;
                 Stream stream = httpwr.GetRequestStream();
                 stream.Write(postData, 0, postData.Length);
+                stream.Close();
 
                 HttpWebResponse http = (HttpWebResponse)httpwr.GetResponse();
                 string result = "";
@@ -82,12 +83,11 @@ namespace LorneMex
                     Stream stream = req.GetRequestStream();
                     stream.Write(reqStream, 0, reqStream.Length);
                     stream.Close();
-                    var res = (HttpWebResponse)req.GetResponse();
-                    return new StreamReader(res.GetResponseStream(), encode).ReadToEnd();
+                    using (var res = (HttpWebResponse)req.GetResponse())
+                        return new StreamReader(res.GetResponseStream(), encode).ReadToEnd();
                 }
-                catch (Exception eall)
+                catch (Exception)
                 {
-                    return eall.Message;
                 }
             }
             return string.Empty;
@@ -174,7 +174,8 @@ namespace LorneMex
             if (buffer.Length != 0)
             {
                 httpwr.ContentLength = buffer.Length;
-                httpwr.GetRequestStream().Write(buffer, 0, buffer.Length);
+                using (Stream stream = httpwr.GetRequestStream())
+                    stream.Write(buffer, 0, buffer.Length);
             }
             try
             {
@@ -219,8 +220,11 @@ namespace LorneMex
                     {
                         httpwp = (HttpWebResponse)E.Response;
                     }
-                    Image image = Bitmap.FromStream(httpwp.GetResponseStream());
-                    return image;
+                    using (httpwp)
+                    {
+                        Image image = Bitmap.FromStream(httpwp.GetResponseStream());
+                        return image;
+                    }
                 }
                 catch (Exception error)
                 {
@@ -236,7 +240,7 @@ namespace LorneMex
         {
             try
             {
-                Image image = DownloadImage(url);
+                using Image image = DownloadImage(url);
                 if (image != null)
                 {
                     if (System.IO.File.Exists(localfile))

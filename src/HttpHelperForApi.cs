@@ -62,7 +62,7 @@ namespace LorneMex
             {
                 if (!string.IsNullOrEmpty(formdata))
                     formdata += "&";
-                formdata += item.Key.ToString() + "=" + (item.Value == null ? "" : item.Value.ToString());
+                formdata += item.Key.ToString() + "=" + (item.Value == null ? "" : WebUtility.UrlEncode(item.Value.ToString()));
             }
             return DoRequest(request, formdata, Encoding.UTF8);
         }
@@ -83,16 +83,15 @@ namespace LorneMex
         /// <returns></returns>
         public string Get(string url, Dictionary<string, object> paramList, bool checkToken = false)
         {
-            if (url.IndexOf('?') < 0)
-                if (paramList != null && paramList.Count > 0)
+            if (paramList != null && paramList.Count > 0)
+            {
+                url += url.IndexOf('?') < 0 ? "?" : "&";
+                foreach (var item in paramList)
                 {
-                    url += "?";
-                    foreach (var item in paramList)
-                    {
-                        url += item.Key + "=" + (item.Value == null ? "" : item.Value.ToString()) + "&";
-                    }
-                    url = url.TrimEnd(new char[] { '&' });
+                    url += item.Key + "=" + (item.Value == null ? "" : WebUtility.UrlEncode(item.Value.ToString())) + "&";
                 }
+                url = url.TrimEnd(new char[] { '&' });
+            }
             HttpWebRequest request = CreateRequest(url, paramList, "GET", "", checkToken);
             return DoRequest(request, "", Encoding.UTF8);
         }
@@ -113,8 +112,11 @@ namespace LorneMex
             {
                 return null;
             }
-            Image image = Bitmap.FromStream(response.GetResponseStream());
-            return image;
+            using (response)
+            {
+                Image image = Bitmap.FromStream(response.GetResponseStream());
+                return image;
+            }
         }
         /// <summary>
         /// 下载到本地
@@ -124,7 +126,7 @@ namespace LorneMex
         /// <returns></returns>
         public bool DownloadImage(string url, string localfile)
         {
-            Image image = DownloadImage(url);
+            using Image image = DownloadImage(url);
             if (image != null)
             {
                 if (System.IO.File.Exists(localfile))
@@ -172,7 +174,7 @@ namespace LorneMex
                 string header = string.Format("Content-Disposition: form-data; name=\"file\"; filename=\"{0}\"\r\nContent-Type:application/octet-stream\r\n\r\n", Path.GetFileName(files[i]));
                 byte[] bytes = Encoding.UTF8.GetBytes(header);
                 memStream.Write(bytes, 0, bytes.Length);
-                FileStream fs = new FileStream(files[i], FileMode.Open, FileAccess.Read);
+                using FileStream fs = new FileStream(files[i], FileMode.Open, FileAccess.Read);
                 byte[] buffer = new byte[4096];
                 int bytesRead = 0;
 
@@ -201,7 +203,12 @@ namespace LorneMex
                     webResponse2.Close();
                     webResponse2 = null;
                 }
-                result = exc.Message;
+                HandlerException?.Invoke(new RequestException()
+                {
+                    url = hwRequest.RequestUri.ToString(),
+                    errorMsg = exc.Message
+                });
+                result = null;
             }
             finally
             {
@@ -323,6 +330,7 @@ namespace LorneMex
                     byte[] postData = encode.GetBytes(postDataStr);
                     Stream stream = request.GetRequestStream();
                     stream.Write(postData, 0, postData.Length);
+                    stream.Close();
                 }
 
                 httpwp = (HttpWebResponse)request.GetResponse();
@@ -366,16 +374,16 @@ namespace LorneMex
         public string HttpDownloadFile(string url, string path, Dictionary<string, object> paramList, bool checkToken)
         {
             HttpWebRequest request = CreateRequest(url, paramList, ("POST"), (""), checkToken);
-            HttpWebResponse respon = request.GetResponse() as HttpWebResponse;
+            using HttpWebResponse respon = request.GetResponse() as HttpWebResponse;
             string fileName = respon.GetResponseHeader("filename");
             string targetFile = GetFileInFolder(path, fileName);
-            Stream stream = respon.GetResponseStream();
+            using Stream stream = respon.GetResponseStream();
             if (System.IO.File.Exists(targetFile))
             {
                 System.IO.File.Delete(targetFile);
             }
 
-            Stream saveFileStream = new FileStream(targetFile, FileMode.Create);
+            using Stream saveFileStream = new FileStream(targetFile, FileMode.Create);
             byte[] buffer = new byte[1024];
             int readLen = stream.Read(buffer, 0, buffer.Length);
 

@@ -9,20 +9,28 @@ namespace LorneMex.Tests
 {
     public class FtpHelperTest : TempFolderTest
     {
-        private readonly string mServerDir;
-        private readonly Process mServer;
-        private readonly int mPort;
+        /// <summary>
+        /// Python run before pyftpdlib's main: it makes the server list folders the way Windows
+        /// servers do, "08-13-15  12:12PM       &lt;DIR&gt;          docs".
+        /// </summary>
+        private const string WindowsListing = "import os, pyftpdlib.filesystems as f; f.AbstractedFS.format_list = lambda self, folder, names, ignore_err=True: ((('08-13-15  12:12PM       <DIR>          ' if os.path.isdir(os.path.join(folder, name)) else '12-31-18  02:07PM %20d ' % os.path.getsize(os.path.join(folder, name))) + name + '\\r\\n').encode() for name in names); ";
 
-        public FtpHelperTest()
+        private string mServerDir;
+        private Process mServer;
+        private int mPort;
+
+        private void StartServer(string listing)
         {
             mServerDir = Path.Combine(mDir, "server");
             Directory.CreateDirectory(mServerDir);
             mPort = TestHttpServer.FreePort();
-            mServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {mPort} -w -d {mServerDir} -u tester -P secret")
+            ProcessStartInfo info = new ProcessStartInfo("/usr/bin/python3")
             {
+                ArgumentList = { "-c", listing + "import pyftpdlib.__main__ as m; m.main()", "-i", "127.0.0.1", "-p", mPort.ToString(), "-w", "-d", mServerDir, "-u", "tester", "-P", "secret" },
                 RedirectStandardError = true,
                 RedirectStandardOutput = true
-            });
+            };
+            mServer = Process.Start(info);
             mServer.BeginErrorReadLine();
             mServer.BeginOutputReadLine();
             for (int i = 0; ; i++)
@@ -46,9 +54,12 @@ namespace LorneMex.Tests
             base.Dispose();
         }
 
-        [Fact]
-        public void WalksTheFtpJobs()
+        [Theory]
+        [InlineData("")]
+        [InlineData(WindowsListing)]
+        public void WalksTheFtpJobs(string listing)
         {
+            StartServer(listing);
             string local = Path.Combine(mDir, "local.txt");
             File.WriteAllText(local, "report body");
             Directory.CreateDirectory(Path.Combine(mServerDir, "docs"));

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web;
 using Xunit;
 
 namespace LorneMex.Tests
@@ -34,6 +35,13 @@ namespace LorneMex.Tests
             Assert.Equal("application/x-www-form-urlencoded", mServer.Headers["Content-Type"]);
             Assert.Equal("GET ", mApi.Get(mServer.Url + "query", param));
             Assert.Equal("?a=1&b=x", mServer.RequestUrl.Query);
+
+            Dictionary<string, object> special = new Dictionary<string, object> { { "q", "x&y=1 +%中" } };
+            mApi.Post_Form(mServer.Url + "form", special, false);
+            Assert.Equal("x&y=1 +%中", HttpUtility.ParseQueryString(mServer.BodyText)["q"]);
+            mApi.Get(mServer.Url + "query?c=3", special);
+            Assert.Equal("3", HttpUtility.ParseQueryString(mServer.RequestUrl.Query)["c"]);
+            Assert.Equal("x&y=1 +%中", HttpUtility.ParseQueryString(mServer.RequestUrl.Query)["q"]);
         }
 
         [Fact]
@@ -84,6 +92,11 @@ namespace LorneMex.Tests
                 mApi.CheckException = answer => "";
                 Assert.Equal("{\"Code\":2,\"Message\":\"x\"}", mApi.Get(mServer.Url + "error"));
                 Assert.Single(errors);
+
+                string file = Path.Combine(mDir, "up.txt");
+                File.WriteAllText(file, "x");
+                Assert.Null(mApi.UploadFiles(mServer.Url + "missing", new[] { file }, null, false));
+                Assert.Equal(mServer.Url + "missing", errors.Last().url);
             }
             finally
             {

@@ -32,6 +32,8 @@ namespace LorneMex.Tests
 
             Assert.Equal("POST {\"b\":2}", mHttp.Post(mServer.Url + "echo", "{\"b\":2}", "http://from.example/", Encoding.UTF8, true));
             Assert.Equal("session=abc", mServer.Headers["Cookie"]);
+
+            Assert.Equal("POST {}", mHttp.Post(mServer.Url + "busy", "{}", "", Encoding.UTF8, false));
         }
 
         [Fact]

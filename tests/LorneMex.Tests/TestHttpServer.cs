@@ -14,11 +14,13 @@ namespace LorneMex.Tests
     /// An HttpListener on 127.0.0.1 that answers as an API would. It keeps the last request it got,
     /// and by path: /cookie sets a cookie, /image.png serves a 3x2 PNG, /file sends a body with a
     /// "filename" header taken from ?name=, /error answers {"Code":2,"Message":"x"}, /missing gives
-    /// 404; any other path echoes the method and the body.
+    /// 404, /busy gives 503 the first time; any other path echoes the method and the body.
     /// </summary>
     public class TestHttpServer : IDisposable
     {
         private readonly HttpListener mListener = new HttpListener();
+
+        private int mBusyCount;
 
         public TestHttpServer()
         {
@@ -105,6 +107,12 @@ namespace LorneMex.Tests
                     break;
                 case "/error":
                     answer = Encoding.UTF8.GetBytes("{\"Code\":2,\"Message\":\"x\"}");
+                    break;
+                case "/busy":
+                    if (mBusyCount++ == 0)
+                    {
+                        response.StatusCode = 503;
+                    }
                     break;
                 case "/missing":
                     response.StatusCode = 404;

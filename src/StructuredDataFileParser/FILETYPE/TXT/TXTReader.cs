@@ -35,6 +35,10 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
         /// </summary>
         string mColDelimiter = "";
         /// <summary>
+        /// A field in quote mode: the text between a pair of double quotes.
+        /// </summary>
+        static readonly Regex mQuotedField = new Regex("\"([^\"]*)\"", RegexOptions.Singleline);
+        /// <summary>
         /// 构造函数
         /// </summary>
         /// <param name="filename">数据文件</param>
@@ -479,8 +483,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
                 // In quote mode, only text between pairs of double quotes becomes fields, trimmed.
                 // Anything outside the quotes is ignored, and a field with an odd number of quotes
                 // breaks the pairing.
-                Regex oRE = new Regex("\"([^\"]*)\"", RegexOptions.Singleline);
-                foreach (Match m in oRE.Matches(line))
+                foreach (Match m in mQuotedField.Matches(line))
                 {
                     cols.Add(m.Groups[1].Value.Trim());
                 }
@@ -494,7 +497,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
                 // The pieces are joined with nothing between them, so a line break inside a field
                 // is lost. In quote mode the joined text is read by quote pairs, as a line is.
                 mLine += line;
-                cols = mColDelimiter != "\"" ? mLine.Split(new string[] { mColDelimiter }, StringSplitOptions.None).ToList<string>() : Regex.Matches(mLine, "\"([^\"]*)\"", RegexOptions.Singleline).Select(m => m.Groups[1].Value).ToList();
+                cols = mColDelimiter != "\"" ? mLine.Split(new string[] { mColDelimiter }, StringSplitOptions.None).ToList<string>() : mQuotedField.Matches(mLine).Select(m => m.Groups[1].Value).ToList();
                 if (cols.Count >= colCnt)
                 {
                     if (ShowMessage != null)

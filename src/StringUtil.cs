@@ -202,7 +202,7 @@ namespace LorneMex
                 char[] chrAry = src.ToArray<char>();
                 int leftIndex = 0;
                 int rightIndex = 0;
-                bool flag = false;
+                bool removed = false;
                 for (int i = 0; i < chrAry.Length; i++)
                 {
                     if (chrAry[i] == '(')
@@ -223,11 +223,11 @@ namespace LorneMex
                         {
                             src = src.Substring(0, leftIndex) + src.Substring(rightIndex + 1);
                         }
-                        flag = true;
+                        removed = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!removed)
                 {
                     break;
                 }
@@ -242,15 +242,15 @@ namespace LorneMex
         {
             src1 = RemoveTheSameCharLeaveOne(src1);
             src2 = RemoveTheSameCharLeaveOne(src2);
-            int num = 0;
+            int count = 0;
             foreach (char c in src1.ToCharArray())
             {
                 if (src2.IndexOf(c) >= 0)
                 {
-                    num++;
+                    count++;
                 }
             }
-            return num;
+            return count;
         }
         /// <summary>
         /// Keeps the first occurrence of each character, in its original order.
@@ -268,9 +268,9 @@ namespace LorneMex
                 }
             }
             src = "";
-            foreach (char chr2 in list)
+            foreach (char chr in list)
             {
-                src += chr2.ToString();
+                src += chr.ToString();
             }
             return src;
         }
@@ -287,9 +287,9 @@ namespace LorneMex
                     return true;
                 }
             }
-            foreach (char c2 in src2.ToCharArray())
+            foreach (char c in src2.ToCharArray())
             {
-                if (src1.IndexOf(c2) < 0)
+                if (src1.IndexOf(c) < 0)
                 {
                     return true;
                 }
@@ -303,19 +303,19 @@ namespace LorneMex
         public static string CatchLongestTheSameString(string src1, string src2)
         {
             string result = "";
-            string text = src1;
-            string text2 = src2;
+            string shorter = src1;
+            string longer = src2;
             if (src1.Length > src2.Length)
             {
-                text = src2;
-                text2 = src1;
+                shorter = src2;
+                longer = src1;
             }
-            for (int i = text.Length; i > 0; i--)
+            for (int i = shorter.Length; i > 0; i--)
             {
-                for (int j = 0; j <= text.Length - i; j++)
+                for (int j = 0; j <= shorter.Length - i; j++)
                 {
-                    result = text.Substring(j, i);
-                    if (text2.IndexOf(result) > -1)
+                    result = shorter.Substring(j, i);
+                    if (longer.IndexOf(result) > -1)
                     {
                         return result;
                     }
@@ -345,10 +345,10 @@ namespace LorneMex
         /// </summary>
         public static bool CheckOnlyLetter(string input)
         {
-            string text = "abcdefghijklmnopqrstuvwxyz";
+            string letters = "abcdefghijklmnopqrstuvwxyz";
             foreach (char c in input.ToLower().ToCharArray())
             {
-                if (c != ' ' && text.IndexOf(c) < 0)
+                if (c != ' ' && letters.IndexOf(c) < 0)
                 {
                     return false;
                 }
@@ -459,11 +459,11 @@ namespace LorneMex
                     content = content.Replace(item.Value, "\r\n");
                 }
             }
-            foreach (Match item2 in Regex.Matches(content, "(\r\n){2,}"))
+            foreach (Match item in Regex.Matches(content, "(\r\n){2,}"))
             {
-                if (item2.Success)
+                if (item.Success)
                 {
-                    content = content.Replace(item2.Value, "\r\n");
+                    content = content.Replace(item.Value, "\r\n");
                 }
             }
             while (content.EndsWith("\r\n"))
@@ -511,48 +511,37 @@ namespace LorneMex
         /// </summary>
         public static string RemoveStringBetween2Chars(string src, char chr1, char chr2, bool containThe2Chars)
         {
-            bool flag = false;
-            string text = src;
-            string text2 = "";
-            string text3 = src;
-            for (int i = 0; i < text3.Length; i++)
+            bool started = false;
+            string result = src;
+            string between = "";
+            for (int i = 0; i < src.Length; i++)
             {
-                char c = text3[i];
+                char c = src[i];
                 if (c == chr1)
                 {
-                    flag = true;
-                    text2 = "";
+                    started = true;
+                    between = "";
                 }
                 else
                 {
-                    if (c == chr2 && !string.IsNullOrEmpty(text2))
+                    if (c == chr2 && !string.IsNullOrEmpty(between))
                     {
                         if (containThe2Chars)
                         {
-                            text = text.Replace(string.Concat(new string[]
-                            {
-                                chr1.ToString(),
-                                text2,
-                                chr2.ToString()
-                            }), "");
+                            result = result.Replace(chr1.ToString() + between + chr2.ToString(), "");
                         }
                         else
                         {
-                            text = text.Replace(string.Concat(new string[]
-                            {
-                                chr1.ToString(),
-                                text2,
-                                chr2.ToString()
-                            }), chr1.ToString() + chr2.ToString());
+                            result = result.Replace(chr1.ToString() + between + chr2.ToString(), chr1.ToString() + chr2.ToString());
                         }
                     }
-                    if (flag)
+                    if (started)
                     {
-                        text2 += c.ToString();
+                        between += c.ToString();
                     }
                 }
             }
-            return text;
+            return result;
         }
         /// <summary>
         /// The loop repeats while a chr1 comes before the first chr2. With containThe2Chars,
@@ -617,8 +606,7 @@ namespace LorneMex
         }
         public static bool CheckContainTheSameString(string[] strs, bool checkBlank = false)
         {
-            string empty = "";
-            return StringUtil.CheckContainTheSameString(strs, out empty, checkBlank);
+            return StringUtil.CheckContainTheSameString(strs, out _, checkBlank);
         }
         /// <summary>
         /// The first duplicate found, by its earliest index, is reported. Null and empty entries
@@ -697,10 +685,9 @@ namespace LorneMex
         public static string CatchOnlyNumberInString(string src)
         {
             string result = "";
-            string text = src;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < src.Length; i++)
             {
-                char c = text[i];
+                char c = src[i];
                 if (char.IsDigit(c))
                 {
                     result += c.ToString();
@@ -719,10 +706,10 @@ namespace LorneMex
         /// </summary>
         public static bool CheckOnlyNumber(string input)
         {
-            string text = "0123456789.-+";
+            string allowed = "0123456789.-+";
             foreach (char c in input.ToCharArray())
             {
-                if (c != ' ' && text.IndexOf(c) < 0)
+                if (c != ' ' && allowed.IndexOf(c) < 0)
                 {
                     return false;
                 }
@@ -738,49 +725,49 @@ namespace LorneMex
         public static DataSet GetDataTablesInHtml(string html)
         {
             DataSet dataSet = new DataSet();
-            Regex regex = new Regex("<table(?:[^>]*)>(.*?)</table>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            foreach (Match match in regex.Matches(html))
+            Regex tableRegex = new Regex("<table(?:[^>]*)>(.*?)</table>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            foreach (Match match in tableRegex.Matches(html))
             {
                 if (match.Success)
                 {
-                    string text = match.Groups[1].Value;
-                    Regex regex2 = new Regex("<table(?:[^>]*)>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                    Match match2 = regex2.Match(text);
-                    while (match2.Success)
+                    string tableHtml = match.Groups[1].Value;
+                    Regex openTagRegex = new Regex("<table(?:[^>]*)>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    Match openTag = openTagRegex.Match(tableHtml);
+                    while (openTag.Success)
                     {
-                        text = text.Substring(match2.Index + match2.Groups[0].Value.Length);
-                        match2 = regex2.Match(text);
+                        tableHtml = tableHtml.Substring(openTag.Index + openTag.Groups[0].Value.Length);
+                        openTag = openTagRegex.Match(tableHtml);
                     }
-                    Regex regex3 = new Regex("<tr(?:[^>]*)>(.*?)</tr>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                    MatchCollection matchCollection = regex3.Matches(text);
-                    if (matchCollection.Count != 0)
+                    Regex rowRegex = new Regex("<tr(?:[^>]*)>(.*?)</tr>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    MatchCollection rows = rowRegex.Matches(tableHtml);
+                    if (rows.Count != 0)
                     {
                         DataTable dataTable = new DataTable();
-                        foreach (Match match3 in matchCollection)
+                        foreach (Match row in rows)
                         {
-                            string value = match3.Groups[1].Value;
-                            Regex regex4 = new Regex("<t[h|d](?:[^>]*)>(.*?)</t[h|d]>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                            MatchCollection matchCollection2 = regex4.Matches(value);
-                            if (matchCollection2.Count > dataTable.Columns.Count)
+                            string rowHtml = row.Groups[1].Value;
+                            Regex cellRegex = new Regex("<t[h|d](?:[^>]*)>(.*?)</t[h|d]>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                            MatchCollection cells = cellRegex.Matches(rowHtml);
+                            if (cells.Count > dataTable.Columns.Count)
                             {
-                                for (int i = dataTable.Columns.Count + 1; i <= matchCollection2.Count; i++)
+                                for (int i = dataTable.Columns.Count + 1; i <= cells.Count; i++)
                                 {
                                     dataTable.Columns.Add("col" + i.ToString(), typeof(string));
                                 }
                             }
-                            List<string> list = new List<string>();
-                            foreach (Match match4 in matchCollection2)
+                            List<string> values = new List<string>();
+                            foreach (Match cell in cells)
                             {
-                                list.Add(StringUtil.RemoveHtmlString(match4.Groups[1].Value).Trim());
+                                values.Add(StringUtil.RemoveHtmlString(cell.Groups[1].Value).Trim());
                             }
-                            if (list.Count < dataTable.Columns.Count)
+                            if (values.Count < dataTable.Columns.Count)
                             {
-                                for (int j = list.Count; j < dataTable.Columns.Count; j++)
+                                for (int j = values.Count; j < dataTable.Columns.Count; j++)
                                 {
-                                    list.Add("");
+                                    values.Add("");
                                 }
                             }
-                            dataTable.Rows.Add(list.ToArray());
+                            dataTable.Rows.Add(values.ToArray());
                         }
                         dataSet.Tables.Add(dataTable);
                     }
@@ -912,8 +899,7 @@ namespace LorneMex
         /// </summary>
         public static string RemoveOuterBracket(string src)
         {
-            string text = src;
-            text = StringUtil.ReplaceString(text, new string[]
+            string text = StringUtil.ReplaceString(src, new string[]
             {
                 "（",
                 "[",
@@ -927,34 +913,33 @@ namespace LorneMex
             }, ")");
             while (text.StartsWith("(") && text.EndsWith(")"))
             {
-                int num = -1;
-                List<int> list = new List<int>();
-                List<int> list2 = new List<int>();
-                string text2 = text;
-                for (int i = 0; i < text2.Length; i++)
+                int index = -1;
+                List<int> openIndexes = new List<int>();
+                List<int> closeIndexes = new List<int>();
+                for (int i = 0; i < text.Length; i++)
                 {
-                    char c = text2[i];
-                    num++;
+                    char c = text[i];
+                    index++;
                     if (c == '(')
                     {
-                        list.Add(num);
-                        list2.Add(-1);
+                        openIndexes.Add(index);
+                        closeIndexes.Add(-1);
                     }
                     else if (c == ')')
                     {
-                        for (int j = list2.Count - 1; j > -1; j--)
+                        for (int j = closeIndexes.Count - 1; j > -1; j--)
                         {
                             // An opening '(' takes the position of the nearest still-open bracket.
                             // When none is open, the position goes to the first bracket.
-                            if (list2[j] == -1 || j == 0)
+                            if (closeIndexes[j] == -1 || j == 0)
                             {
-                                list2[j] = num;
+                                closeIndexes[j] = index;
                                 break;
                             }
                         }
                     }
                 }
-                if (list2[0] != text.Length - 1)
+                if (closeIndexes[0] != text.Length - 1)
                 {
                     return src;
                 }
@@ -969,13 +954,13 @@ namespace LorneMex
         /// </summary>
         public static string GetTheLongestJointString(string head, string rear)
         {
-            string text = "";
+            string suffix = "";
             for (int i = 0; i < head.Length; i++)
             {
-                text = head.Substring(i);
-                if (rear.StartsWith(text))
+                suffix = head.Substring(i);
+                if (rear.StartsWith(suffix))
                 {
-                    return text;
+                    return suffix;
                 }
             }
             return "";

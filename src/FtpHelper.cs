@@ -146,12 +146,12 @@ namespace LorneMex
         }
         private string getFtpItemNameFromDetail(string src)
         {
-            StringBuilder allSpace = new StringBuilder("");
+            StringBuilder prefix = new StringBuilder("");
             int iSpaceCount = 0;
             bool lastCharIsSpace = false;
             foreach (char achar in src)
             {
-                allSpace.Append(achar);
+                prefix.Append(achar);
                 if (achar == ' ')
                 {
                     if (!lastCharIsSpace)
@@ -167,7 +167,7 @@ namespace LorneMex
                 else
                     lastCharIsSpace = false;
             }
-            return src.Replace(allSpace.ToString(), "").Trim();
+            return src.Replace(prefix.ToString(), "").Trim();
         }
         public List<string> GetFileList()
         {

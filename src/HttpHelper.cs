@@ -25,7 +25,7 @@ namespace LorneMex
             try
             {
                 Encoding encoding = Encoding.UTF8;
-                httpwr = (HttpWebRequest)WebRequest.Create((Url));
+                httpwr = (HttpWebRequest)WebRequest.Create(Url);
                 httpwr.UserAgent = "Mozilla/5.0 (Windows NT 10.0; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/45.0.2454.101 Safari/537.36";
                 httpwr.Method = "POST";
                 httpwr.Accept = "text/html, application/json";
@@ -73,15 +73,15 @@ namespace LorneMex
                     req.UserAgent = "Mozilla/5.0 (Windows NT 6.1; Win64; x64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/68.0.3440.106 Safari/537.36";
                     req.CookieContainer = cookie;
                     req.Referer = referer;
-                    var reqStream = encode.GetBytes(content);
+                    var postData = encode.GetBytes(content);
 
                     req.Method = "POST";
                     req.ContentType = "application/json;charset=utf-8";
-                    req.ContentLength = reqStream.Length;
+                    req.ContentLength = postData.Length;
                     if (keepalive)
                         req.KeepAlive = true;
                     Stream stream = req.GetRequestStream();
-                    stream.Write(reqStream, 0, reqStream.Length);
+                    stream.Write(postData, 0, postData.Length);
                     stream.Close();
                     using (var res = (HttpWebResponse)req.GetResponse())
                         return new StreamReader(res.GetResponseStream(), encode).ReadToEnd();
@@ -169,7 +169,7 @@ namespace LorneMex
             HttpWebRequest httpwr = (HttpWebRequest)WebRequest.Create(url);
             httpwr.Accept = "text/html,application/xhtml+xml,*/*";
             httpwr.ContentType = "application/json";
-            httpwr.Method = type.ToUpper().ToString();
+            httpwr.Method = type.ToUpper();
             byte[] buffer = encoding.GetBytes(jsonstr);
             if (buffer.Length != 0)
             {
@@ -179,17 +179,17 @@ namespace LorneMex
             }
             try
             {
-                using (StreamReader streamReader = new StreamReader(((HttpWebResponse)httpwr.GetResponse()).GetResponseStream(), Encoding.UTF8))
+                using (StreamReader streamReader = new StreamReader(httpwr.GetResponse().GetResponseStream(), Encoding.UTF8))
                 {
                     return streamReader.ReadToEnd();
                 }
             }
-            catch (Exception message)
+            catch (Exception ex)
             {
                 return JsonUtil.ObjectToJson(new MessageEntity
                 {
                     Code = -1,
-                    Message = message.Message
+                    Message = ex.Message
                 });
             }
         }

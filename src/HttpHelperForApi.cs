@@ -44,7 +44,7 @@ namespace LorneMex
         /// <returns></returns>
         public string Post_Json(string url, Dictionary<string, object> paramList, bool checkToken)
         {
-            HttpWebRequest request = CreateRequest(url, paramList, ("POST"), ("application/json"), checkToken);
+            HttpWebRequest request = CreateRequest(url, paramList, "POST", "application/json", checkToken);
             return DoRequest(request, JsonUtil.DictionaryToJsonString(paramList), Encoding.UTF8);
         }
         /// <summary>
@@ -62,7 +62,7 @@ namespace LorneMex
             {
                 if (!string.IsNullOrEmpty(formdata))
                     formdata += "&";
-                formdata += item.Key.ToString() + "=" + (item.Value == null ? "" : WebUtility.UrlEncode(item.Value.ToString()));
+                formdata += item.Key + "=" + (item.Value == null ? "" : WebUtility.UrlEncode(item.Value.ToString()));
             }
             return DoRequest(request, formdata, Encoding.UTF8);
         }
@@ -156,52 +156,52 @@ namespace LorneMex
             HttpWebRequest hwRequest = CreateRequest(url, paramList, "POST", "multipart/form-data; boundary=" + boundary, checkToken);
             hwRequest.ReadWriteTimeout = 600000;//10分钟
             hwRequest.KeepAlive = true;
-            Stream memStream = hwRequest.GetRequestStream();
+            Stream requestStream = hwRequest.GetRequestStream();
             string formdataTemplate = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
             //把其他参数按表单方式POST发送
             foreach (var key in paramList.Keys)
             {
-                memStream.Write(beginBoundary, 0, beginBoundary.Length);
+                requestStream.Write(beginBoundary, 0, beginBoundary.Length);
                 string formitem = string.Format(formdataTemplate, key, paramList[key]);
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
-                memStream.Write(formitembytes, 0, formitembytes.Length);
+                requestStream.Write(formitembytes, 0, formitembytes.Length);
             }
-            memStream.Write(beginBoundary, 0, beginBoundary.Length);
+            requestStream.Write(beginBoundary, 0, beginBoundary.Length);
 
             byte[] endBoundarybytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
             for (int i = 0, len = files.Length; i < len; i++)
             {
                 string header = string.Format("Content-Disposition: form-data; name=\"file\"; filename=\"{0}\"\r\nContent-Type:application/octet-stream\r\n\r\n", Path.GetFileName(files[i]));
                 byte[] bytes = Encoding.UTF8.GetBytes(header);
-                memStream.Write(bytes, 0, bytes.Length);
+                requestStream.Write(bytes, 0, bytes.Length);
                 using FileStream fs = new FileStream(files[i], FileMode.Open, FileAccess.Read);
                 byte[] buffer = new byte[4096];
                 int bytesRead = 0;
 
                 while ((bytesRead = fs.Read(buffer, 0, buffer.Length)) != 0)
                 {
-                    memStream.Write(buffer, 0, bytesRead);
+                    requestStream.Write(buffer, 0, bytesRead);
                 }
                 fs.Close();
                 if (i < len - 1)
-                    memStream.Write(beginBoundary, 0, beginBoundary.Length);
+                    requestStream.Write(beginBoundary, 0, beginBoundary.Length);
             }
-            memStream.Write(endBoundarybytes, 0, endBoundarybytes.Length);
-            memStream.Close();
-            WebResponse webResponse2 = null;
+            requestStream.Write(endBoundarybytes, 0, endBoundarybytes.Length);
+            requestStream.Close();
+            WebResponse webResponse = null;
             try
             {
-                webResponse2 = hwRequest.GetResponse();
-                result = new StreamReader(webResponse2.GetResponseStream()).ReadToEnd();
+                webResponse = hwRequest.GetResponse();
+                result = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
 
             }
             catch (Exception exc)
             {
 
-                if (webResponse2 != null)
+                if (webResponse != null)
                 {
-                    webResponse2.Close();
-                    webResponse2 = null;
+                    webResponse.Close();
+                    webResponse = null;
                 }
                 HandlerException?.Invoke(new RequestException()
                 {
@@ -246,7 +246,7 @@ namespace LorneMex
                     string token = value.ToString();
                     dic.TryGetValue("TokenKey", out value);
                     mSalt = value.ToString();
-                    mSalt = LorneMex.DesCrypHelper.DecodeDES(mSalt, token);
+                    mSalt = DesCrypHelper.DecodeDES(mSalt, token);
                 }
                 mInit = false;
             }
@@ -254,7 +254,7 @@ namespace LorneMex
             if (mNeedSign)
             {
                 //时间戳   timestamp
-                string timestamp = LorneMex.DateTimeHelper.ConvertToTimeStamp(DateTime.Now).ToString();
+                string timestamp = DateTimeHelper.ConvertToTimeStamp(DateTime.Now).ToString();
                 byte[] nonceBytes = new byte[4];
                 using (var rng = new RNGCryptoServiceProvider())
                 {
@@ -335,7 +335,7 @@ namespace LorneMex
 
                 httpwp = (HttpWebResponse)request.GetResponse();
                 result = new StreamReader(httpwp.GetResponseStream(), encode).ReadToEnd();
-                string message = CheckException == null ? commonCheckException(result) : CheckException?.Invoke(result);
+                string message = CheckException == null ? commonCheckException(result) : CheckException(result);
                 if (!string.IsNullOrEmpty(message))
                     throw new Exception(message);
                 return result;
@@ -373,7 +373,7 @@ namespace LorneMex
         /// <returns>返回文件保存路径</returns>
         public string HttpDownloadFile(string url, string path, Dictionary<string, object> paramList, bool checkToken)
         {
-            HttpWebRequest request = CreateRequest(url, paramList, ("POST"), (""), checkToken);
+            HttpWebRequest request = CreateRequest(url, paramList, "POST", "", checkToken);
             using HttpWebResponse respon = request.GetResponse() as HttpWebResponse;
             string fileName = respon.GetResponseHeader("filename");
             string targetFile = GetFileInFolder(path, fileName);

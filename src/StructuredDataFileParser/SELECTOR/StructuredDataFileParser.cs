@@ -146,7 +146,6 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS_OLD
                     return null;
                 }
 
-                int tableindex = 0;
                 // Get every sheet name that the Excel file have and let's put them   
                 // into a list   
                 foreach (DataRow drSheet in dtSheetName.Rows)
@@ -154,7 +153,6 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS_OLD
                     // Names are taken as the provider reports them, and unlike
                     // ReadExcelToTableForXLS no name is skipped here.
                     sheets.Add(drSheet["TABLE_NAME"].ToString());
-                    tableindex++;
                 }
             }
             catch

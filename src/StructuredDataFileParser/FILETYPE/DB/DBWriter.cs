@@ -26,15 +26,15 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
         public string WriteFile(string tablename, string fileName, DataTable table, string dir)
         {
             //创建数据库存储文件
-            string mdbFile = Path.Combine(dir, fileName + ".db");
+            string dbFile = Path.Combine(dir, fileName + ".db");
 
             // Both helpers return true when the file or table already exists. In that case rows
             // are appended to the existing table, and the column layouts must match.
-            if (!CreateSqliteDb(mdbFile))
+            if (!CreateSqliteDb(dbFile))
             {
                 return "";
             }
-            if (!CreateTable(mdbFile, tablename, table))
+            if (!CreateTable(dbFile, tablename, table))
             {
                 return "";
             }
@@ -57,7 +57,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
 
             sqltxt = sqltxt.TrimEnd(',') + ") Values(";
 
-            using SQLiteConnection conn = new SQLiteConnection(ConnectString(mdbFile));
+            using SQLiteConnection conn = new SQLiteConnection(ConnectString(dbFile));
             conn.Open();
 
             SQLiteTransaction transaction = conn.BeginTransaction();
@@ -158,12 +158,11 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
 
         private bool CreateSqliteDb(string filePath)
         {
-            string strDbName = filePath;
-            if (File.Exists(strDbName))
+            if (File.Exists(filePath))
             {
                 return true;
             }
-            SQLiteConnection.CreateFile(strDbName);
+            SQLiteConnection.CreateFile(filePath);
             SQLiteConnection conn = new SQLiteConnection(ConnectString(filePath));
             conn.Open();
             conn.Close();
@@ -171,11 +170,11 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
             return true;
         }
 
-        private bool CreateTable(string mdbFile, string tableName, DataTable table)
+        private bool CreateTable(string dbFile, string tableName, DataTable table)
         {
-            DBReader mdb = new DBReader(mdbFile);
+            DBReader reader = new DBReader(dbFile);
             // A table of this name that already exists is kept, and the rows are appended to it.
-            if (mdb.GetFirstTableName() == tableName)
+            if (reader.GetFirstTableName() == tableName)
             {
                 return true;
             }
@@ -207,7 +206,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DB
             sqltxt = sqltxt.TrimEnd(',') + ")";
             try
             {
-                using SQLiteConnection conn = new SQLiteConnection(ConnectString(mdbFile));
+                using SQLiteConnection conn = new SQLiteConnection(ConnectString(dbFile));
                 conn.Open();
                 using SQLiteCommand cmd = new SQLiteCommand(sqltxt, conn);
                 cmd.ExecuteNonQuery();

@@ -96,19 +96,19 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.DBF
                     {
                         if (mytable.Table.Columns.Count > i)
                         {
-                            object value = ConvertToString(mytable.Table.Rows[0][mytable.Table.Columns[i]]);
+                            string value = ConvertToString(mytable.Table.Rows[0][mytable.Table.Columns[i]]);
 
                             // A column whose header cell is blank or "!" is dropped entirely.
                             if (
-                                string.IsNullOrEmpty(value.ToString().Trim()) || 
-                                value.ToString().Trim() == "!")
+                                string.IsNullOrEmpty(value.Trim()) || 
+                                value.Trim() == "!")
                             {
                                 //删除列
                                 mytable.Table.Columns.RemoveAt(i);
                             }
                             else
                             {
-                                mytable.Table.Columns[i].ColumnName = value.ToString().Trim();
+                                mytable.Table.Columns[i].ColumnName = value.Trim();
                             }
                         }
                     }

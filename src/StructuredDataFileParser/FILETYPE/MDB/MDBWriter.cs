@@ -93,11 +93,11 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.MDB
                 }
                 if (mPlusFieldInfo != null)
                 {
-                    foreach (string val2 in mPlusFieldInfo.Values)
+                    foreach (string value in mPlusFieldInfo.Values)
                     {
                         sqlInsert.Append("?");
                         sqlInsert.Append(",");
-                        cmd.Parameters.AddWithValue("?", val2 ?? "");
+                        cmd.Parameters.AddWithValue("?", value ?? "");
                     }
                 }
                 cmd.CommandText = sqlInsert.ToString().TrimEnd(',') + ")";
@@ -179,10 +179,10 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.MDB
 
         private bool CreateTable(string mdbFile,string tableName, DataTable table)
         {
-            MDBReader o = new MDBReader(mdbFile);
+            MDBReader reader = new MDBReader(mdbFile);
             // If a table of this name exists, it is reused without checking its columns. Otherwise
             // a new table is created next to any others.
-            if (o.GetFirstTableName() == tableName)
+            if (reader.GetFirstTableName() == tableName)
             { return true; }
             #region "创建表，表名字 ｜ 字段1 类型 | 字段2 类型 ....... "
             string sqlCreateTable = "create table [" + tableName + "](";

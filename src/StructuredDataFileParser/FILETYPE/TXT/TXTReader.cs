@@ -540,10 +540,9 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.TXT
         private int StatCharCount(string src, char chr)
         {
             int cnt = 0;
-            string sc = src;
-            for (int i = 0; i < sc.Length; i++)
+            for (int i = 0; i < src.Length; i++)
             {
-                if (sc[i] == chr)
+                if (src[i] == chr)
                 {
                     cnt++;
                 }

@@ -204,7 +204,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                                         }
                                         // Turns a numeric cell shown as, e.g., "1.5E+10" into
                                         // 15000000000 so it is not stored in exponent form.
-                                        dataRow[index] = Convert.ToDecimal(decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float));
+                                        dataRow[index] = decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float);
                                     }
                                 }
                             }
@@ -293,7 +293,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                                                 dataRow[index] = sl[0] + "+25";
                                             }
                                         }
-                                        dataRow[index] = Convert.ToDecimal(decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float));
+                                        dataRow[index] = decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float);
                                     }
                                 }
                             }
@@ -385,7 +385,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                                         dataRow[j] = sl[0] + "+25";
                                     }
                                 }
-                                dataRow[j] = Convert.ToDecimal(decimal.Parse(dataRow[j].ToString(), System.Globalization.NumberStyles.Float));
+                                dataRow[j] = decimal.Parse(dataRow[j].ToString(), System.Globalization.NumberStyles.Float);
                                
                             }
                         }
@@ -470,20 +470,18 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
                         HSSFRow row = sheet.GetRow(i) as HSSFRow;
                         if (row != null)
                         {
-                            bool isNoneDataRow = false;
+                            bool hasData = false;
                             for (int j = 0; j < fieldList.Count; j++)
                             {
                                 object value = GetValueTypeForXLS(row.GetCell(j) as HSSFCell);
 
                                 if (value != null && value.ToString() != string.Empty)
                                 {
-                                    // Despite the name, true means the row holds data and is
-                                    // counted.
-                                    isNoneDataRow = true;
+                                    hasData = true;
                                 }
                             }
 
-                            if (isNoneDataRow)
+                            if (hasData)
                             {
                                 dataNum++;
                             }

@@ -40,12 +40,12 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLS
             if (mPlusFieldInfo != null)
             {
                 table = table.Copy();
-                foreach (string pulsField in mPlusFieldInfo.Keys)
+                foreach (string plusField in mPlusFieldInfo.Keys)
                 {
-                    table.Columns.Add(pulsField, typeof(string));
-                    foreach (DataRow rowM in table.Rows)
+                    table.Columns.Add(plusField, typeof(string));
+                    foreach (DataRow row in table.Rows)
                     {
-                        rowM[pulsField] = mPlusFieldInfo[pulsField];
+                        row[plusField] = mPlusFieldInfo[plusField];
                     }
                 }
             }

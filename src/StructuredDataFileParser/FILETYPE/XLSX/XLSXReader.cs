@@ -168,7 +168,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
                                                 dataRow[index] = sl[0] + "+25";
                                             }
                                         }
-                                        dataRow[index] = Convert.ToDecimal(decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float));
+                                        dataRow[index] = decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float);
                                     }
                                 }
                             }
@@ -205,14 +205,14 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
             //  table数量，用到时候的时候就知道用什么格式读了.xls  否则 .xlsx
             using (FileStream stream = new FileStream(mFileName, FileMode.Open, FileAccess.Read))
             {
-                XSSFWorkbook hssfworkbook = new XSSFWorkbook(stream);
+                XSSFWorkbook xssfworkbook = new XSSFWorkbook(stream);
                 int i = 0;
                 // Loops over sheet indexes until GetSheetName throws past the last one.
                 while (true)
                 {
                     try
                     {
-                        tableList.Add(hssfworkbook.GetSheetName(i));
+                        tableList.Add(xssfworkbook.GetSheetName(i));
                         i++;
                     }
                     catch
@@ -244,8 +244,8 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
 
             using (FileStream stream = new FileStream(mFileName, FileMode.Open, FileAccess.Read))
             {
-                XSSFWorkbook hssfworkbook = new XSSFWorkbook(stream);
-                ISheet sheet = hssfworkbook.GetSheetAt(tableIndex);
+                XSSFWorkbook xssfworkbook = new XSSFWorkbook(stream);
+                ISheet sheet = xssfworkbook.GetSheetAt(tableIndex);
                 for (int i = sheet.FirstRowNum; i <= sheet.LastRowNum; i++)
                 {
                     if (i >= sheet.FirstRowNum + DataStartRowIndex)
@@ -277,7 +277,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
                                                 dataRow[index] = sl[0] + "+25";
                                             }
                                         }
-                                        dataRow[index] = Convert.ToDecimal(decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float));
+                                        dataRow[index] = decimal.Parse(dataRow[index].ToString(), System.Globalization.NumberStyles.Float);
                                     }
                                 }
                             }
@@ -366,7 +366,7 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
                                         dataRow[j] = sl[0] + "+25";
                                     }
                                 }
-                                dataRow[j] = Convert.ToDecimal(decimal.Parse(dataRow[j].ToString(), System.Globalization.NumberStyles.Float));
+                                dataRow[j] = decimal.Parse(dataRow[j].ToString(), System.Globalization.NumberStyles.Float);
 
                             }
                         }
@@ -438,8 +438,8 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
 
             using (FileStream stream = new FileStream(mFileName, FileMode.Open, FileAccess.Read))
             {
-                XSSFWorkbook hssfworkbook = new XSSFWorkbook(stream);
-                ISheet sheet = hssfworkbook.GetSheetAt(tableIndex);
+                XSSFWorkbook xssfworkbook = new XSSFWorkbook(stream);
+                ISheet sheet = xssfworkbook.GetSheetAt(tableIndex);
                 for (int i = sheet.FirstRowNum; i <= sheet.LastRowNum; i++)
                 {
                     if (i >= sheet.FirstRowNum + DataStartRowIndex)
@@ -447,19 +447,18 @@ namespace LorneMex.StructuredDataFileParser.FILETYPE.XLSX
                         XSSFRow row = sheet.GetRow(i) as XSSFRow;
                         if (row != null)
                         {
-                            bool isNoneDataRow = false;
+                            bool hasData = false;
                             for (int j = 0; j < fieldList.Count; j++)
                             {
                                 object value = GetValueTypeForXLSX(row.GetCell(j) as XSSFCell);
 
                                 if (value != null && value.ToString() != string.Empty)
                                 {
-                                    // True means the row has data and is counted.
-                                    isNoneDataRow = true;
+                                    hasData = true;
                                 }
                             }
 
-                            if (isNoneDataRow)
+                            if (hasData)
                             {
                                 dataNum++;
                             }

@@ -59,8 +59,7 @@ namespace LorneMex
                 byte[] byt = new byte[str.Length / 2];
                 for (int x = 0; x < str.Length / 2; x++)
                 {
-                    int i = (Convert.ToInt32(str.Substring(x * 2, 2), 16));
-                    byt[x] = (byte)i;
+                    byt[x] = (byte)Convert.ToInt32(str.Substring(x * 2, 2), 16);
                 }
 
                 MemoryStream ms = new MemoryStream();

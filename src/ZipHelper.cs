@@ -137,22 +137,22 @@ namespace LorneMex
                     // "$$" and cannot climb out. For example "..\x" becomes "$$\x" and "a.b"
                     // becomes "a$b".
                     directoryName = directoryName.Replace(".", "$");
-                    string tmp = Path.Combine(unZipDirectory, directoryName);
+                    string targetDirectory = Path.Combine(unZipDirectory, directoryName);
                     // Path.Combine returns a rooted entry folder unchanged, so this check drops
                     // entries that would land elsewhere.
-                    if (!IsInsideDirectory(unZipDirectory, tmp))
+                    if (!IsInsideDirectory(unZipDirectory, targetDirectory))
                     {
                         continue;
                     }
-                    if (!Directory.Exists(tmp))
+                    if (!Directory.Exists(targetDirectory))
                     {
-                        Directory.CreateDirectory(tmp);
+                        Directory.CreateDirectory(targetDirectory);
                     }
                     // An empty file name marks a directory entry, for which only the folder is
                     // created.
                     if (!string.IsNullOrEmpty(fileName))
                     {
-                        using FileStream fileStream = File.Create(Path.Combine(tmp, fileName));
+                        using FileStream fileStream = File.Create(Path.Combine(targetDirectory, fileName));
                         int bufferSize = 2048;
                         byte[] data = new byte[bufferSize];
                         while (true)
@@ -168,7 +168,7 @@ namespace LorneMex
                             }
                         }
                         fileStream.Close();
-                        unZippedFiles.Add(Path.Combine(tmp, fileName));
+                        unZippedFiles.Add(Path.Combine(targetDirectory, fileName));
                     }
                 }
             }
